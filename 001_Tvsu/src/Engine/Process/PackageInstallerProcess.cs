@@ -406,35 +406,6 @@ namespace Tvsu.Engine.Process
             }
         }
 
-        private bool CheckDependencies(Update update)
-        {
-            string path = Directory.GetCurrentDirectory();
-            // The current directory is process-wide, so it is restored in finally even when the
-            // dependency evaluation throws.
-            try //need ensure the current path could be recovry in case the exception throwed.
-            {
-                Directory.SetCurrentDirectory(update.LocalPath);
-                EgatherManager.InvalidateEgather();
-                Tvsu.Gur.GUR2 gur2 = new Tvsu.Gur.GUR2();
-                gur2.SetXmlDescriptor(update);
-                gur2.EGatherParser = EgatherManager.Egather;
-                if (gur2.EvaluateDependencies(false))
-                {
-                    logger.Logger.Log(Level.INFORMATION, "Update " + update.Id + " is applicable.");
-                    return true;
-                }
-            }
-            catch (Exception e)
-            {
-                logger.Logger.Log(Level.INFORMATION, "Update " + update.Id + " is NOT applicable. Error->" + e.Message);
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(path);
-            }
-            return false;
-        }
-
         /// <summary>
         /// This searches co-requisites recursively. It returns true if any co-requisite at any
         /// depth is DOWNLOAD_FAILED or INSTALL_FAILED. A null array counts as no failure.
@@ -772,9 +743,8 @@ namespace Tvsu.Engine.Process
 
         private static void UpdateXML(string title)
         {
-            // This requires a major version of at least 6 and a minor version of at least 2. A
-            // version such as 10.0 fails the minor check, so the file is not updated there.
-            if (System.Environment.OSVersion.Version.Major >= 6 && System.Environment.OSVersion.Version.Minor >= 2)
+            // This requires Windows version 6.2 or later, compared as a whole version.
+            if (System.Environment.OSVersion.Version >= new Version(6, 2))
             {
                 String xmlPath = EnvironmentManager.GetAppDataFolder() + @"sessionSE\criticalupdates.xml";
 

@@ -22,10 +22,7 @@ namespace Tvsu.Util.Log
 
         // The name of the log file name
         private const string DEFAULT_KEY_LOG_NAME = @"\Preferences\UCSettings\Log";
-        /// <summary>
-        /// The trailing backslash lets the constructor build the file path as logDir + LogName
-        /// without another separator.
-        /// </summary>
+        // The logs folder under the app data folder
         private const string LOGS_FOLDER = @"logs\";
 
         // The value of the Key is the logFileName
@@ -88,8 +85,7 @@ namespace Tvsu.Util.Log
             // back to Info.
             logLevel = GetRegValue(KEY_INSTALL_PATH + DEFAULT_KEY_LOG_NAME, KEY_LOG_LEVEL);
             
-            // This relies on logDir ending in a separator (see LOGS_FOLDER).
-            logger = new TvtLogger(logDir + LogName);
+            logger = new TvtLogger(Path.Combine(logDir, LogName));
 
             // Initialize the logger level
             string buildDate = GetRegValue(KEY_INSTALL_PATH, BUILDDATE);
