@@ -10,14 +10,10 @@ using System.Threading;
 
 
 using Tvt.FileDownloader;
-using Tvsu.Report;
 using Tvsu.Util;
-using Tvsu.Util.Exceptions;
 using Tvt.Helpcenter.LocalRepository;
 using Tvt.ConnectionSettings;
 using Tvt.Helpcenter.LocalRepositoryIndexProcessor;
-using Tvt.Helpcenter.Cache;
-using Tvt.Definitions;
 using Tvt.UNC_Authenticator;
 using Tvt.Helpcenter.Quest;
 using Tvsu.Interface.ControlPanel;
@@ -25,11 +21,8 @@ using Tvsu.Util.Log;
 using Tvsu.Exceptions;
 using Tvsu.Sdk;
 using Tvsu.Sdk.Event;
-using Tvsu.Sdk.Instance;
 using Tvsu.Beans;
 using Tvt.XmlPackageProcessor;
-using Tvsu.Sdk.Result;
-using Tvt.CryptoUtil;
 using Tvsu.Engine.Process;
 using Tvt.XmlHelp;
 namespace Tvsukernel.Logic
@@ -99,15 +92,12 @@ namespace Tvsukernel.Logic
         private bool pausing;
         private int currentstep;
 
-        private pluginsearchprogressDelegate _pluginsearchprogressdelegate;
         private CURRENT_STEP_TYPE plugincurrentstep;
-        private plugindownloadandinstallprogressDelegate _plugindownloadandinstallprogressDelegate;
         
         private Update[] DownloadAndInstallUpdates;
         private Update[] OnlyDownloadUpdates;
         private Update[] OnlyInstallUpdates;
 
-        private CURRENT_ACTION_TYPE currentactiontype;
         private int CurrentUpdateInstalledBackUp;
         private int TotalUpdatesToInstallBackUp;
 
@@ -167,11 +157,10 @@ namespace Tvsukernel.Logic
             }
             catch(Exception ex)
             {
-                // In the failure path the metric result text still begins with
-                // CheckForUpdatesSuccess; the rc suffix carries the actual error code.
+                // The metric records a failure; the rc suffix carries the actual error code.
                 TerminateCurrentThread();
 
-                string result = MetricCollectionSub.CheckResult.CheckForUpdatesSuccess.ToString() + "(rc=" + HandleResultStatus(ex) + ")";
+                string result = MetricCollectionSub.CheckResult.failure.ToString() + "(rc=" + HandleResultStatus(ex) + ")";
                 MetricCollection.CheckForUpdates(MetricCollection.LaunchMode, MetricCollection.RepoType, result);
 
                 // A RestartNeededException falls through to the search below with runProcess still
@@ -225,7 +214,7 @@ namespace Tvsukernel.Logic
                             // and nothing is logged, because the cancel caused the exception.
                             if (!this.threadstatus.Equals(ThreadStatus.CancelSuccessful))
                             {
-                                string result = MetricCollectionSub.CheckResult.CheckForUpdatesSuccess.ToString() + "(rc=" + HandleResultStatus(ex) + ")";
+                                string result = MetricCollectionSub.CheckResult.failure.ToString() + "(rc=" + HandleResultStatus(ex) + ")";
                                 MetricCollection.CheckForUpdates(MetricCollection.LaunchMode, MetricCollection.RepoType, result);
 
                                 logger.Info(string.Format("Exception while handling StartSearch.exception info:{0}", ex.ToString()));
@@ -281,9 +270,9 @@ namespace Tvsukernel.Logic
                 Tvt.XmlHelp.XmlHelp.InsertNode(CommandLineParameters.StrProgressFileForEService, "Progress", "Percentage", false, null, "0", null, null);
             }
 
-            // Spins until the SDK reports a running task, so the first read of progress is real.
-            // If the task never starts, this loop never ends.
-            while (!sdk.IsTaskRunning())
+            // Spins until the SDK reports a running task, so the first read of progress is real,
+            // or until the search is over (StartSearch and Stop cancel _cancelListProcess).
+            while (!sdk.IsTaskRunning() && !_cancelListProcess.IsCancellationRequested)
             {
                 Thread.Sleep(20);
             }
