@@ -76,6 +76,7 @@ namespace Tvsu.Sdk
                         new TvsuUNCAuthenticator().Connect(repositories[r]);
                     }
                     string[] folders = Directory.GetDirectories(repositories[r]);
+                    Array.Sort(folders, StringComparer.Ordinal);
                     for (int i = 0; i < folders.Length; i++)
                     {
                         if (Canceled())

@@ -1,0 +1,2 @@
+echo "Installing the audio driver"
+exit 0

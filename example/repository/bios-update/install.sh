@@ -1,0 +1,2 @@
+echo "The BIOS update needs the power adapter: not installed"
+exit 1

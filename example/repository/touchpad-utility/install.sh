@@ -1,0 +1,2 @@
+echo "Installing the touchpad utility"
+exit 0
