@@ -10,17 +10,14 @@ namespace Evritra.QualityStats
     public class EvritraQualityStats
     {
         private readonly string file;
+        private readonly string application;
         private readonly object sync = new object();
 
         public EvritraQualityStats(string appName, string version, string dataFolder, string appId, object settings, bool debug)
         {
             file = Path.Combine(dataFolder, "metrics.log");
-            AppName = appName;
-            Version = version;
+            application = appName + " " + version;
         }
-
-        public string AppName { get; private set; }
-        public string Version { get; private set; }
 
         public void Initialize(bool createFolder)
         {
@@ -32,7 +29,7 @@ namespace Evritra.QualityStats
 
         public void LogEvent(string name, Dictionary<string, string> dimensions)
         {
-            string line = DateTime.Now.ToString("s") + " " + AppName + " " + Version + " " + name + " "
+            string line = DateTime.Now.ToString("s") + " " + application + " " + name + " "
                 + string.Join(";", dimensions.Select(d => d.Key + "=" + d.Value));
             lock (sync)
             {

@@ -26,10 +26,11 @@ namespace Tvsu.Sdk
         public IEvent Event { get; set; }
     }
 
+    /// <summary>
+    /// The system's properties, asked for before a search; the kernel reads none of them.
+    /// </summary>
     public class SystemProperties
     {
-        public string MachineName { get; } = System.Environment.MachineName;
-        public string OSVersion { get; } = System.Environment.OSVersion.ToString();
     }
 
     /// <summary>
