@@ -43,7 +43,7 @@ namespace Example
             }
             // The search's progress thread ends when the progress file reaches 100; the install
             // waits for it, as the service that reads the file does.
-            for (int i = 0; i < 100 && !(File.Exists(progressFile) && File.ReadAllText(progressFile).Contains("<Percentage>100<")); i++)
+            for (int i = 0; i < 100 && !(File.Exists(progressFile) && ReadShared(progressFile).Contains("<Percentage>100<")); i++)
             {
                 Thread.Sleep(100);
             }
@@ -57,6 +57,18 @@ namespace Example
             Console.WriteLine(File.ReadAllText(progressFile));
             Console.WriteLine(File.ReadAllText(resultFile));
             return 0;
+        }
+
+        /// <summary>
+        /// Reads a file as the service that reads it must: with FileShare.ReadWrite, so that the
+        /// kernel can go on saving it.
+        /// </summary>
+        private static string ReadShared(string path)
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
         }
     }
 }

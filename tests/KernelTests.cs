@@ -51,7 +51,11 @@ namespace Tvsu.Tests
             try
             {
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(File.ReadAllText(progressFile));
+                // FileShare.ReadWrite, as the reading service opens it: the kernel may be saving it.
+                using (StreamReader reader = new StreamReader(new FileStream(progressFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    doc.LoadXml(reader.ReadToEnd());
+                }
                 return doc.SelectSingleNode("//Stage").InnerText + " " + doc.SelectSingleNode("//Percentage").InnerText;
             }
             catch (Exception)
