@@ -38,7 +38,7 @@ namespace Tvt.XmlHelp
                 doc.AppendChild(doc.CreateElement(rootName));
                 lock (sync)
                 {
-                    doc.Save(file);
+                    Save(doc, file);
                 }
                 return true;
             }
@@ -162,8 +162,8 @@ namespace Tvt.XmlHelp
                 {
                     XmlDocument doc = new XmlDocument();
                     // Read through a stream: Load(string) reads the name as a URI, where a
-                    // backslash is a separator.
-                    using (Stream stream = File.OpenRead(file))
+                    // backslash is a separator. Others may read the file while it is open.
+                    using (Stream stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         doc.Load(stream);
                     }
@@ -171,13 +171,22 @@ namespace Tvt.XmlHelp
                     {
                         return false;
                     }
-                    doc.Save(file);
+                    Save(doc, file);
                     return true;
                 }
                 catch (Exception)
                 {
                     return false;
                 }
+            }
+        }
+
+        private static void Save(XmlDocument doc, string file)
+        {
+            // Share the file so that a reader of it does not make this or the next save fail.
+            using (Stream output = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+            {
+                doc.Save(output);
             }
         }
     }
