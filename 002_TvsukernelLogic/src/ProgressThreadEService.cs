@@ -281,9 +281,9 @@ namespace Tvsukernel.Logic
             {
                 childnodeList.Clear();
 
-                if (sdk.IsTaskRunning())
+                te = sdk.getCurrentTaskProgress();
+                if (te != null)
                 {
-                    te = sdk.getCurrentTaskProgress();
                     current = te.Progress;
                 }
                 else
