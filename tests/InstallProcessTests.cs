@@ -42,6 +42,8 @@ namespace Tvsu.Tests
             EnvironmentManager.BEServiceMode = true;
             Update good = Downloaded(MakePackage("good", "exit 0"));
             Update bad = Downloaded(MakePackage("bad", "exit 1"));
+            Update empty = Downloaded(MakePackage("empty", "exit 0"));
+            empty.Package.Install.Cmdline[0].Commad = "";
             string results = Path.Combine(Repository, "DownloadAndInstall.xml");
             XmlHelp.StrXmlFileForEService = results;
             XmlHelp.CreateXmlDocument(results, "DownloadAndInstall", "utf-8", null);
@@ -51,9 +53,9 @@ namespace Tvsu.Tests
                 XmlHelp.InsertNode(results, "InstallResult", "Package", true, new Dictionary<string, string> { { "id", id }, { "result", "NOT_STARTED" } }, null, null, null);
             }
 
-            Update[] response = Run(new[] { good, bad });
+            Update[] response = Run(new[] { good, bad, empty });
 
-            Assert.Equal(new[] { UpdateStatus.INSTALL_SUCCESSFUL, UpdateStatus.INSTALL_FAILED }, response.Select(u => u.Status).ToArray());
+            Assert.Equal(new[] { UpdateStatus.INSTALL_SUCCESSFUL, UpdateStatus.INSTALL_FAILED, UpdateStatus.INSTALL_FAILED }, response.Select(u => u.Status).ToArray());
             Assert.Equal("INSTALL_SUCCESSFUL", Attribute(AppData("updates.xml"), "//Update[@id='good']", "status"));
             Assert.Equal("INSTALL_FAILED", Attribute(AppData("updates.xml"), "//Update[@id='bad']", "status"));
             Assert.Equal("INSTALL_SUCCESSFUL", Attribute(results, "//InstallResult/Package[@id='good']", "result"));
@@ -121,9 +123,11 @@ namespace Tvsu.Tests
         {
             Update first = Downloaded(MakePackage("first", "exit 0", reboot: "FORCED"));
             Update second = Downloaded(MakePackage("second", "touch " + Marker("second"), reboot: "FORCED"));
+            Update hidden = Downloaded(MakePackage("hidden", "exit 0", hide: true));
 
-            Run(new[] { first, second });
+            Run(new[] { Downloaded(MakePackage("hidden0", "exit 0", hide: true)), hidden, first, second });
 
+            Assert.Equal(UpdateStatus.INSTALL_SUCCESSFUL, hidden.Status);
             Assert.Equal(UpdateStatus.INSTALL_SUCCESSFUL, first.Status);
             Assert.Equal(UpdateStatus.INSTALL_AFTER_REBOOT, second.Status);
             Assert.False(File.Exists(Marker("second")));

@@ -70,7 +70,7 @@ namespace Tvsu.Engine.Process
                     // totalInstall counts only visible updates, but the divisor includes hidden
                     // ones, so hidden packages lower the share each visible update can reach.
                     int regularOffset = totalInstall == 0 ? 0 : (int)((totalInstall - 1) * 80.0 / InstallUpdates.Count); //show progress accounting for 80% for update installation
-                    eventProgress.Progress = regularOffset + updOffset + progressBeforeInstalling;
+                    eventProgress.Progress = Math.Min(100, regularOffset + updOffset + progressBeforeInstalling);
                 }
                 else {
                     eventProgress.Progress = progressBeforeInstalling;
@@ -303,15 +303,14 @@ namespace Tvsu.Engine.Process
             this.CANCELED = true;
         }
 
-        private void SaveStatus()
+        private void SaveStatus(int first)
         {
             logger.Info("Saving status of the updates for the reboot");
             DataBase database = DataBase.Instance;
-            // This starts at totalInstall, the count of visible updates installed so far including
-            // the current one, and not at the loop index. Every update from that point on is
-            // stored as INSTALL_AFTER_REBOOT, so the resume run launched from the Run key can pick
-            // them up.
-            for (int i = totalInstall;i < InstallUpdates.Count;i++)
+            // This starts at first, the index of the update after the current one. Every update
+            // from that point on is stored as INSTALL_AFTER_REBOOT, so the resume run launched
+            // from the Run key can pick them up.
+            for (int i = first;i < InstallUpdates.Count;i++)
             {
                 Update update = (Update)InstallUpdates[i];
                 database.ChangeStatus(update, UpdateStatus.INSTALL_AFTER_REBOOT);
@@ -533,13 +532,12 @@ namespace Tvsu.Engine.Process
                 {
                     if (upd1.Package.Reboot.Type == RebootType.FORCED || upd1.Package.Reboot.Type == RebootType.SHUTDOWN)
                     {
-                        // Status and the Run key are saved only when updates remain after this
-                        // one. The check compares the visible count against the total count
-                        // including hidden updates.
-                        if (totalInstall < InstallUpdates.Count)
+                        // Status and the Run key are saved only when updates, hidden or not,
+                        // remain after this one.
+                        if (i + 1 < InstallUpdates.Count)
                         {
                             logger.Logger.Log(Level.INFORMATION, string.Format("********The package has reboot type forced or shutdown********"));
-                            SaveStatus();
+                            SaveStatus(i + 1);
                             WriteInRegistry();
                         }
                     }
@@ -700,6 +698,8 @@ namespace Tvsu.Engine.Process
                 catch (Exception e)
                 {
                     logger.Logger.Log(Level.ERROR, string.Format("Unknown error ocurred while installing {0}", this.currentUpdateName), e);
+                    database.ChangeStatus(upd1, UpdateStatus.INSTALL_FAILED);
+                    updatetasklistdatabase.ChangeUpdateTaskStatus(upd1.Package.Id, UpdateTaskStatus.installfailed);
                 }
                 finally
                 {

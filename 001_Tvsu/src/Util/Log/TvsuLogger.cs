@@ -277,8 +277,10 @@ namespace Tvsu.Util.Log
                 // A missing key makes OpenSubKey return null, and a missing value makes GetValue
                 // return null. Either way the dereference throws NullReferenceException, which is
                 // turned into a null result.
-                RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey(keyPath);
-                regValue = softwareKey.GetValue(keyName).ToString();
+                using (RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey(keyPath))
+                {
+                    regValue = softwareKey.GetValue(keyName).ToString();
+                }
             }
             catch (NullReferenceException)
             {
