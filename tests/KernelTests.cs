@@ -98,6 +98,7 @@ namespace Tvsu.Tests
             Setting("RepositoryLocations", repository == "malformed" ? Repository : repository == "missing" ? Path.Combine(Repository, "none") : repository);
 
             Assert.Null(new Kernel(Kernel.ProgressType.SEARCH).StartSearch());
+            WaitFor(() => Progress() == "Search 100");
             Assert.Contains(MetricLines(), l => l.Contains(" CheckForUpdates ") && l.EndsWith(";CheckResult=failure(rc=" + rc + ")"));
         }
 

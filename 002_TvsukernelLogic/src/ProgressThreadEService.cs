@@ -332,7 +332,7 @@ namespace Tvsukernel.Logic
                 }
 
                 // Keeps the shown value at 99 or below until the real value reaches 100.
-                if (ehelloprogress > maxprogress)
+                if (ehelloprogress >= maxprogress)
                     ehelloprogress = maxprogress - 1;
 
                 // While paused, the file is not updated, but the shown value keeps advancing
@@ -459,8 +459,8 @@ namespace Tvsukernel.Logic
             {
                 InitDownloadAndInstallXmlInfo();
                 // Blocks until the SDK finishes. OnDownloadDelegate reports progress through the
-                // callback meanwhile. Exceptions are not rethrown; they only cancel the install
-                // token.
+                // callback meanwhile. Exceptions are not rethrown; they are logged, recorded as an
+                // Exception metric, and cancel the install token.
                 updatedetails = sdk.InstallUpdates(DownloadAndInstallUpdates, OnlyDownloadUpdates, new downloadingDelegate(OnDownloadDelegate));
                 TerminateCurrentThread();
 
@@ -469,6 +469,9 @@ namespace Tvsukernel.Logic
             catch (Exception ex)
             {
                 TerminateCurrentThread();
+
+                MetricCollection.Exception(ex.ToString());
+                logger.Info(string.Format("Exception while handling StartDownloadAndInstall.exception info:{0}", ex.ToString()));
             }
         }
 
