@@ -200,7 +200,7 @@ namespace Tvsu.Sdk
                     return new TaskEvent { Progress = current.Progress, Event = current };
                 }
                 ProcessEvent installing = (ProcessEvent)process.progress;
-                return new TaskEvent { Progress = 50 + Math.Min(100, installing.Progress) / 2, Event = installing };
+                return new TaskEvent { Progress = 50 + installing.Progress / 2, Event = installing };
             }
         }
 
